@@ -1,0 +1,9 @@
+namespace RENDARIO.Applications.Tiling.Interfaces
+{
+    public enum TileAcquisitionState
+    {
+        ReadyForNextProcess,
+        Scanning,
+        Paused
+    }
+}
