@@ -143,6 +143,7 @@ namespace RENDARIO.Applications.Tiling.Framework
                 service.TileStart += OnTileStart;
                 service.TileFinish += OnTileFinish;
                 service.TileAcquisitionStateChanged += OnTileAcquisitionStateChanged;
+                service.StageRotationCalibrationChanged += OnStageRotationCalibrationChanged;
                 // ServiceFinished must be subscribed together with the others. CleanupAfterService
                 // removes exactly this set, and a handler missing from either list would leave
                 // this instance attached to, or deaf to, the proxy.
@@ -198,6 +199,7 @@ namespace RENDARIO.Applications.Tiling.Framework
             proxy.TileFinish -= OnTileFinish;
             proxy.TileStart -= OnTileStart;
             proxy.TileAcquisitionStateChanged -= OnTileAcquisitionStateChanged;
+            proxy.StageRotationCalibrationChanged -= OnStageRotationCalibrationChanged;
             proxy.ServiceFinished -= OnServiceFinished;
 
             lock (referenceLock)
