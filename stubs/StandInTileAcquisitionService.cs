@@ -130,8 +130,7 @@ namespace StandIns
                     {
                         if (!this.WaitWhilePaused(callback))
                         {
-                            this.SetActivity(String.Empty, callback);
-                            this.SetState(TileAcquisitionState.ReadyForNextProcess, callback);
+                            this.EndRun(callback);
                             callback.Stopped();
                             return;
                         }
@@ -150,14 +149,12 @@ namespace StandIns
                     {
                         File.WriteAllText(projectPath, project.ToString());
                     }
-                    this.SetActivity(String.Empty, callback);
-                    this.SetState(TileAcquisitionState.ReadyForNextProcess, callback);
+                    this.EndRun(callback);
                     callback.Completed();
                 }
                 catch (Exception ex)
                 {
-                    this.SetActivity(String.Empty, callback);
-                    this.SetState(TileAcquisitionState.ReadyForNextProcess, callback);
+                    this.EndRun(callback);
                     callback.TileError(tileSet.Guid, ex.Message);
                 }
             }
@@ -201,6 +198,15 @@ namespace StandIns
                 this.stageRotation = angle;
                 callback.StageRotationCalibrationChanged(angle);
             }
+        }
+
+        /// <summary>
+        /// Clears the activity and returns to ReadyForNextProcess as a run ends.
+        /// </summary>
+        private void EndRun(ITileAcquisitionServiceCallback callback)
+        {
+            this.SetActivity(String.Empty, callback);
+            this.SetState(TileAcquisitionState.ReadyForNextProcess, callback);
         }
 
         private void SetState(TileAcquisitionState newState, ITileAcquisitionServiceCallback callback)

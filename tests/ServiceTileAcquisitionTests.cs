@@ -64,10 +64,7 @@ public class ServiceTileAcquisitionTests : IDisposable
     [Fact]
     public void StopEndsTheRunAndTheNextRunReusesTheService()
     {
-        this.engine.Run(TileSet(5), NewFolder(), null);
-        this.recorder.WaitFor("TileFinish 0");
-        this.engine.Stop();
-        this.recorder.WaitFor("Stopped");
+        this.StopAfterTheFirstTile();
         Assert.DoesNotContain("TileFinish 4", this.recorder.Events);
 
         this.engine.Run(TileSet(1), NewFolder(), null);
@@ -78,10 +75,7 @@ public class ServiceTileAcquisitionTests : IDisposable
     [Fact]
     public void PauseHoldsTheRunUntilResume()
     {
-        this.engine.Run(TileSet(5), NewFolder(), null);
-        this.recorder.WaitFor("TileFinish 0");
-        this.engine.Pause();
-        this.recorder.WaitFor("State Paused");
+        this.PauseAfterTheFirstTile();
         int acquired = this.recorder.Count("TileAcquired");
         Thread.Sleep(500);
         Assert.Equal(acquired, this.recorder.Count("TileAcquired"));
@@ -94,10 +88,7 @@ public class ServiceTileAcquisitionTests : IDisposable
     [Fact]
     public void ProgressReadsTheServiceLiveValues()
     {
-        this.engine.Run(TileSet(5), NewFolder(), null);
-        this.recorder.WaitFor("TileFinish 0");
-        this.engine.Pause();
-        this.recorder.WaitFor("State Paused");
+        this.PauseAfterTheFirstTile();
         Assert.Equal(TileAcquisitionState.Paused, this.engine.TileAcquisitionState);
         Assert.Equal(this.recorder.Events.Last(e => e.StartsWith("Activity")), "Activity " + this.engine.CurrentActivityDescription);
         this.engine.Stop();
@@ -132,16 +123,35 @@ public class ServiceTileAcquisitionTests : IDisposable
     [Fact]
     public void DisposeFinishesTheServiceAndTheNextRunStartsANewOne()
     {
-        this.engine.Run(TileSet(5), NewFolder(), null);
-        this.recorder.WaitFor("TileFinish 0");
-        this.engine.Stop();
-        this.recorder.WaitFor("Stopped");
+        this.StopAfterTheFirstTile();
         ((IDisposable) this.engine).Dispose();
         this.recorder.WaitFor("Stopped", 2);
 
         this.engine.Run(TileSet(1), NewFolder(), null);
         this.recorder.WaitFor("Completed");
         Assert.Equal(2, this.dispatcher.ServiceHosts.Count);
+    }
+
+    /// <summary>
+    /// Runs five tiles and pauses the run once the first is finished.
+    /// </summary>
+    private void PauseAfterTheFirstTile()
+    {
+        this.engine.Run(TileSet(5), NewFolder(), null);
+        this.recorder.WaitFor("TileFinish 0");
+        this.engine.Pause();
+        this.recorder.WaitFor("State Paused");
+    }
+
+    /// <summary>
+    /// Runs five tiles and stops the run once the first is finished.
+    /// </summary>
+    private void StopAfterTheFirstTile()
+    {
+        this.engine.Run(TileSet(5), NewFolder(), null);
+        this.recorder.WaitFor("TileFinish 0");
+        this.engine.Stop();
+        this.recorder.WaitFor("Stopped");
     }
 
     internal static TileSetDefinition TileSet(int tiles)
