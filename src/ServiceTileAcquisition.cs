@@ -51,9 +51,9 @@ namespace RENDARIO.Applications.Tiling.Framework
         /// </summary>
         private EventHandler<TileFinishEventArgs> tileFinish;
         /// <summary>
-        /// Backing field for the StageRotationCalibrationChange event.
+        /// Backing field for the StageRotationCalibrationChanged event.
         /// </summary>
-        private EventHandler<StageRotationCalibrationChangedEventArgs> stageRotationCalibrationChange;
+        private EventHandler<StageRotationCalibrationChangedEventArgs> stageRotationCalibrationChanged;
         /// <summary>
         /// Backing field for the Started event.
         /// </summary>
@@ -583,7 +583,7 @@ namespace RENDARIO.Applications.Tiling.Framework
                 {
                     return;
                 }
-                changed = this.stageRotationCalibrationChange;
+                changed = this.stageRotationCalibrationChanged;
             }
             if (changed != null) { changed(this, e); }
         }
@@ -650,8 +650,8 @@ namespace RENDARIO.Applications.Tiling.Framework
         /// </summary>
         public event EventHandler<StageRotationCalibrationChangedEventArgs> StageRotationCalibrationChanged
         {
-            add { this.stageRotationCalibrationChange += value; }
-            remove { this.stageRotationCalibrationChange -= value; }
+            add { this.stageRotationCalibrationChanged += value; }
+            remove { this.stageRotationCalibrationChanged -= value; }
         }
 
         /// <summary>
